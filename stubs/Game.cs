@@ -25,20 +25,14 @@ public enum TemporaryUpgradeRarity
 public class TemporaryUpgradeScaling
 {
     public UpgradeType upgradeType;
-    public float commonDelta;
-    public float rareDelta;
-    public float epicDelta;
-    public float legendaryDelta;
-    public float maxValue;
+    public float commonDelta, rareDelta, epicDelta, legendaryDelta, maxValue;
 }
 
 public struct TemporaryUpgradeChoice
 {
     public UpgradeType upgradeType;
     public TemporaryUpgradeRarity rarity;
-    public float delta;
-    public float baseValue;
-    public float resultValue;
+    public float delta, baseValue, resultValue;
 }
 
 /// <summary>Upgrades offered at level up, and the choices the player took.</summary>
@@ -52,16 +46,8 @@ public class TemporaryUpgradeManager : MonoBehaviour
 
     public float CalculateTemporaryDelta(UpgradeType upgradeType, TemporaryUpgradeRarity rarity)
     {
-        var scaling = _temporaryScalings.Find(s => s.upgradeType == upgradeType);
-        if (scaling == null)
-            return 0f;
-        return rarity switch
-        {
-            TemporaryUpgradeRarity.Common => scaling.commonDelta,
-            TemporaryUpgradeRarity.Rare => scaling.rareDelta,
-            TemporaryUpgradeRarity.Epic => scaling.epicDelta,
-            _ => scaling.legendaryDelta
-        };
+        var s = _temporaryScalings.Find(t => t.upgradeType == upgradeType);
+        return s == null ? 0f : new[] { s.commonDelta, s.rareDelta, s.epicDelta, s.legendaryDelta }[(int)rarity];
     }
 
     public bool IsTemporaryUpgradeTypeUnlocked(UpgradeType upgradeType) =>
@@ -104,8 +90,7 @@ public static class UpgradeManager
 public class TemporaryUpgradeChoiceLine : MonoBehaviour
 {
     public TemporaryUpgradeChoice choice;
-    public TextMeshProUGUI titleText;
-    public TextMeshProUGUI valueText;
+    public TextMeshProUGUI titleText, valueText;
     public Image upgradeIcon;
 
     public void Init(TemporaryUpgradeChoice choice)
@@ -122,18 +107,12 @@ public class TemporaryUpgradeChoiceLine : MonoBehaviour
     }
 }
 
-/// <summary>One icon per upgrade type and rarity, named after them.</summary>
 public class SpriteManager
 {
     public static SpriteManager Instance;
-    private readonly Dictionary<(UpgradeType, TemporaryUpgradeRarity), Sprite> _icons = new();
 
-    public Sprite GetTemporaryUpgradeIcon(UpgradeType type, TemporaryUpgradeRarity rarity)
-    {
-        if (!_icons.TryGetValue((type, rarity), out var icon))
-            _icons[(type, rarity)] = icon = new Sprite { name = $"{(int)type}_{rarity}" };
-        return icon;
-    }
+    public Sprite GetTemporaryUpgradeIcon(UpgradeType type, TemporaryUpgradeRarity rarity) =>
+        new() { name = $"{(int)type}_{rarity}" };
 }
 
 public class PlayerStatsHUD : MonoBehaviour

@@ -84,19 +84,9 @@ namespace UnityEngine
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new() { texture = texture };
     }
 
-    public struct Rect
-    {
-        public Rect(float x, float y, float width, float height)
-        {
-        }
-    }
+    public record struct Rect(float x, float y, float width, float height);
 
-    public struct Vector2
-    {
-        public Vector2(float x, float y)
-        {
-        }
-    }
+    public record struct Vector2(float x, float y);
 
     public static class Mathf
     {

@@ -12,17 +12,8 @@ namespace SCTCommon;
 /// <summary>
 /// Texte en français et en anglais ; ToString donne celui de la langue du joueur.
 /// </summary>
-public sealed class Text
+public sealed record Text(string Fr, string En)
 {
-    public string Fr { get; }
-    public string En { get; }
-
-    private Text(string fr, string en)
-    {
-        Fr = fr;
-        En = en;
-    }
-
     public static Text Of(string fr, string en) => new(fr, en);
 
     /// <summary>Français si la langue de l'interface est le français, sinon anglais.</summary>

@@ -33,7 +33,7 @@ public static class PngLoader
                 // Colour type 2 is RGB, 6 is RGBA; only 8-bit, non-interlaced images are read.
                 channels = data[pos + 17] == 2 ? 3 : data[pos + 17] == 6 ? 4 : 0;
                 if (data[pos + 16] != 8 || channels == 0 || data[pos + 20] != 0)
-                    throw new NotSupportedException("PNG non pris en charge (8 bits RGB ou RGBA non entrelacé seulement)");
+                    throw new NotSupportedException("PNG non pris en charge");
             }
             else if (type == "IDAT")
                 compressed.Write(data, pos + 8, length);
@@ -47,7 +47,7 @@ public static class PngLoader
         using (var zlib = new ZLibStream(compressed, CompressionMode.Decompress))
             zlib.CopyTo(inflated);
         var stride = width * channels;
-        if (inflated.Length < (long)(stride + 1) * height)
+        if (inflated.Length < (stride + 1) * height)
             throw new InvalidDataException("PNG tronqué");
         var raw = inflated.GetBuffer();
 
