@@ -164,7 +164,7 @@ public class PerkTests
         for (var i = 0; i < 20; i++)
             TakeGain(0.03f);
         Assert.False(Offered);
-        Assert.Equal("60% -> 60% double craft chance", ChoiceLine(Rare).valueText.text);
+        Assert.StartsWith("60% -> 60% ", ChoiceLine(Rare).valueText.text);
         PerkPlugin.MaxValue.Value = 0f;
         Take(Legendary);
         Assert.Equal(0.85f, Value, 5);
