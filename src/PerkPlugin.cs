@@ -235,9 +235,9 @@ internal static class PerkRegisterPatch
         Safe.Run($"Perk {PerkPlugin.Definition.Name.Fr} ajout", () => Register(__instance));
     }
 
-    private static void Register(TemporaryUpgradeManager __instance)
+    private static void Register(TemporaryUpgradeManager manager)
     {
-        var scalings = __instance._temporaryScalings;
+        var scalings = manager._temporaryScalings;
         // Awake may run more than once; the scan keeps the perk from being added twice.
         for (var i = 0; i < scalings.Count; i++)
         {
