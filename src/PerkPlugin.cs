@@ -175,7 +175,7 @@ internal static class PerkIcons
 internal static class PerkHudPatch
 {
     private static StatLineUI _line;
-    private static int _hud;
+    private static int _hudId;
 
     /// <summary>
     /// Safe.Run keeps an exception in this postfix from breaking the game's own HUD refresh.
@@ -206,7 +206,7 @@ internal static class PerkHudPatch
         var hudId = hud.GetInstanceID();
         // A new HUD object (for example after a scene change) leaves _line pointing at a destroyed
         // copy, so it is rebuilt.
-        if (_line == null || _hud != hudId)
+        if (_line == null || _hudId != hudId)
         {
             // Nothing is instantiated until there is something to show.
             if (!visible)
@@ -215,7 +215,7 @@ internal static class PerkHudPatch
             _line = UnityEngine.Object.Instantiate(hud.playerStatPrefab, parent);
             // The name holds the perk type number so that several perks' lines stay distinct.
             _line.name = $"PlayerStat_SCT_{(int)def.Type}";
-            _hud = hudId;
+            _hudId = hudId;
         }
 
         if (visible)
