@@ -100,7 +100,7 @@ public abstract class PerkPlugin : BasePlugin
     }
 
     /// <summary>
-    /// The 0.0001 slack lets a float sum such as 0.05 added twelve times count as reaching 0.6.
+    /// The 0.0001 slack lets a float sum such as 0.03 added twenty times (0.5999999) count as reaching 0.6.
     /// </summary>
     internal static bool IsCapped => MaxValue.Value > 0f && Definition.GetValue() >= MaxValue.Value - 0.0001f;
 }
